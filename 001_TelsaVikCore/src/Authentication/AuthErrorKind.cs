@@ -1,0 +1,26 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using TelsaVik.Core.Infrastructure;
+using TelsaVik.Core.Localization;
+using TelsaVik.Core.Networking;
+
+namespace TelsaVik.Core.Authentication;
+
+/// <summary>
+/// Error kinds for sign-in by emailed code. Values are implicit, so inserting or reordering members
+/// shifts their numbers.
+/// </summary>
+public enum AuthErrorKind
+{
+    InvalidEmail,
+    InvalidCode,
+    CodeExpired,
+    CodeAlreadyUsed,
+    TooManyAttempts,
+    Cooldown,
+    RateLimited,
+    EmailDelivery,
+    AccountDisabled,
+    Offline,
+    Server
+}

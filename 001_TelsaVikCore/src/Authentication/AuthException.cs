@@ -1,0 +1,11 @@
+namespace TelsaVik.Core.Authentication;
+
+/// <summary>Identifies a stable login failure for the UI and tests. It intentionally carries no provider body.</summary>
+public sealed class AuthException(AuthErrorKind kind, int? cooldownSeconds) : Exception(kind.ToString())
+{
+    public AuthErrorKind Kind { get; } = kind;
+    /// <summary>
+    /// Null when the failure carries no cooldown.
+    /// </summary>
+    public int? CooldownSeconds { get; } = cooldownSeconds;
+}

@@ -1,0 +1,23 @@
+namespace TelsaVik.Core.Generation;
+
+using System;
+using TelsaVik.Core.Networking;
+
+/// <summary>
+/// Carries the server's limit, reset and retry details so callers can decide whether and when to
+/// retry.
+/// </summary>
+public sealed class GenerationException : Exception
+{
+    public GenerationErrorKind Kind { get; }
+
+    public int? Limit { get; init; }
+
+    public DateTimeOffset? ResetsAt { get; init; }
+
+    public TimeSpan? RetryAfter { get; init; }
+
+    public bool KeySpent { get; init; }
+
+    public string? ServerCode { get; init; }
+}

@@ -1,0 +1,48 @@
+namespace TelsaVik.Core.Generation;
+
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using TelsaVik.Core.Networking;
+
+public static class RecipientWire
+{
+    /// <summary>
+    /// Any value outside the three named cases is sent as "client".
+    /// </summary>
+    public static string ToWire(this Recipient recipient)
+    {
+        string result;
+        switch (recipient)
+        {
+            case Recipient.Friend:
+                result = "friend";
+                break;
+            case Recipient.Work:
+                result = "work";
+                break;
+            case Recipient.Business:
+                result = "business";
+                break;
+            default:
+                result = "client";
+                break;
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Accepts the older aliases "colleague" and "partner"; null or unknown strings give null, and
+    /// matching is case-sensitive.
+    /// </summary>
+    public static Recipient? FromWire(string? value)
+    {
+        return value switch
+        {
+            "friend" => Recipient.Friend,
+            "client" => Recipient.Client,
+            "work" or "colleague" => Recipient.Work,
+            "business" or "partner" => Recipient.Business,
+            _ => default(Recipient?),
+        };
+    }
+}

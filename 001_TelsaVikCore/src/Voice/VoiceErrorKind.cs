@@ -1,0 +1,29 @@
+using System.IO.Compression;
+using System.Net.Http.Headers;
+using System.Text.Json;
+using TelsaVik.Core.Generation;
+using TelsaVik.Core.Networking;
+using TelsaVik.Core.Settings;
+
+namespace TelsaVik.Core.Voice;
+
+/// <summary>
+/// Voice errors partly mirror GenerationErrorKind. TooShort and TooLarge describe the recording
+/// itself.
+/// </summary>
+public enum VoiceErrorKind
+{
+    TooShort,
+    TooLarge,
+    Offline,
+    SignedOut,
+    Unavailable,
+    LimitReached,
+    RateLimited,
+    ConsentRequired,
+    AccountDisabled,
+    ProDeviceLimit,
+    ProDeviceIdentity,
+    ProDeviceRevoked,
+    Server
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Linq;
+
+namespace TelsaVik.Context;
+
+public sealed class ContextImportException : Exception
+{
+    public ContextImportError Error { get; }
+
+    public string Detail { get; }
+
+    /// <summary>Localisation key of the error; a malformed CSV quote gets its own key.</summary>
+    public string MessageKey => "context.import.error." +
+        (Error == ContextImportError.Malformed && Detail?.StartsWith("csv_quote", StringComparison.Ordinal) == true
+            ? "csv_quote"
+            : ToSnake(Error.ToString()));
+
+    private static string ToSnake(string text) =>
+        string.Concat(text.Select((c, i) => char.IsUpper(c) && i > 0
+            ? "_" + char.ToLowerInvariant(c)
+            : char.ToLowerInvariant(c).ToString()));
+}
