@@ -45,6 +45,7 @@ public sealed class AccountStore : IDisposable
     public ServerConfig Config { get { lock (stateGate) { return config; } } }
     public MeResponse? Me { get { lock (stateGate) { return me; } } }
     public bool? HasConsent => Me is { } current ? current.LegalConsent is not null : null;
+    public bool IsConfigLoaded { get { lock (stateGate) { return configLoaded.HasValue; } } }
     public bool IsConsentSaving { get { lock (stateGate) { return consentSaving; } } }
     public Task? PaymentRefreshTask { get { lock (stateGate) { return paymentRefreshTask; } } }
     public bool IsWebsitePaymentPending { get { lock (stateGate) { return paymentReturn is not null; } } }
@@ -417,8 +418,12 @@ public sealed class AccountStore : IDisposable
             if (session?.UserId != expectedUserId)
                 throw new ApiException(ApiFailure.SignedOut);
 
-            await api.SendAsync<OkResponse>(new SessionScopedRequest(HttpMethod.Post, "/api/v1/legal-consent",
-            new(expectedUserId), expectedGeneration, expectedUserId), ct).ConfigureAwait(false);
+            var legal = Config.Legal;
+            await api.SendAsync(new ApiRequest(HttpMethod.Post, "/api/v1/legal-consent")
+            {
+                Body = new { termsVersion = legal?.TermsVersion ?? "", privacyVersion = legal?.PrivacyVersion ?? "" }
+            }, expectedGeneration, ct).ConfigureAwait(false);
+            RequireConsentSession(expectedGeneration, expectedUserId, ct);
             // Clearing meLoaded makes the following refresh skip the cache, so the saved consent
             // is read back from the server.
             meLoaded = null;

@@ -1,7 +1,8 @@
 namespace TelsaVik.Core.Authentication;
 
 /// <summary>Identifies a stable login failure for the UI and tests. It intentionally carries no provider body.</summary>
-public sealed class AuthException(AuthErrorKind kind, int? cooldownSeconds) : Exception(kind.ToString())
+public sealed class AuthException(AuthErrorKind kind, int? cooldownSeconds = null, Exception? innerException = null)
+    : Exception(kind.ToString(), innerException)
 {
     public AuthErrorKind Kind { get; } = kind;
     /// <summary>

@@ -265,7 +265,7 @@ public sealed class AuthSession
             "RATE_LIMITED" => AuthErrorKind.RateLimited,
             "EMAIL_DELIVERY_FAILED" => AuthErrorKind.EmailDelivery,
             "ACCOUNT_DISABLED" => AuthErrorKind.AccountDisabled,
-            _ => ex.Failure == ApiFailure.Unavailable
+            _ => ex.Failure == ApiFailure.Offline
                 ? AuthErrorKind.Offline : AuthErrorKind.Server,
         },
         ex.RetryAfter is { } delay ? (int)Math.Ceiling(delay.TotalSeconds) : null,

@@ -7,9 +7,10 @@ using TelsaVik.Core.Networking;
 /// Carries the server's limit, reset and retry details so callers can decide whether and when to
 /// retry.
 /// </summary>
-public sealed class GenerationException : Exception
+public sealed class GenerationException(GenerationErrorKind kind, Exception? innerException = null)
+    : Exception(kind.ToString(), innerException)
 {
-    public GenerationErrorKind Kind { get; }
+    public GenerationErrorKind Kind { get; } = kind;
 
     public int? Limit { get; init; }
 

@@ -17,7 +17,16 @@ public sealed class Generator
         public string? Reply { get; init; }
         public string? Text { get; init; }
         public string? DetectedLanguage { get; init; }
-        public UsageDto? Usage { get; init; }
+        public UsageResponse? Usage { get; init; }
+    }
+    private sealed class UsageResponse
+    {
+        public bool Limited { get; init; }
+        public int? DailyLimit { get; init; }
+        public int? DailyRemaining { get; init; }
+        public DateTimeOffset? ResetsAt { get; init; }
+        public int? MonthlyLimit { get; init; }
+        public int? MonthlyRemaining { get; init; }
     }
     public Generator(ApiClient api, AccountStore account, Installations.InstallationRegistrar registrar, Func<TimeSpan, CancellationToken, Task>? delay = null)
     { _api = api; _account = account; _registrar = registrar; _delay = delay ?? Task.Delay; }
@@ -126,7 +135,7 @@ public sealed class Generator
             RequireCurrentSession(generation, userId, ct);
             try
             {
-                var response = await _api.PostAsync<Response>("/" + mode, body, ApiClient.RequireAccessToken, ct).ConfigureAwait(false);
+                var response = await _api.SendAsync<Response>(new ApiRequest(HttpMethod.Post, "/" + mode) { Body = body }, ct).ConfigureAwait(false);
                 var session = _api.Session ?? throw new ApiException(ApiFailure.SignedOut, null, null, null);
                 // Checked again after the await, because the session may have changed while the
                 // request was in flight.
@@ -201,9 +210,9 @@ public sealed class Generator
                 else if (field is "context" or "context.profile" or "context.references") kind = ex.DetailString("reason") is "feature unavailable" or "requires an authenticated macOS session" or "requires an authenticated desktop session" ? GenerationErrorKind.ContextUnavailable : GenerationErrorKind.ContextTooLarge;
                 else kind = GenerationErrorKind.Server;
                 break;
-            // Unknown codes fall back to the transport category, so a Transport failure becomes
+            // Unknown codes fall back to the transport category, so an Offline failure stays
             // Offline and can be retried.
-            default: kind = ex.Failure == ApiFailure.SignedOut ? GenerationErrorKind.SignedOut : ex.Failure == ApiFailure.Transport ? GenerationErrorKind.Offline : GenerationErrorKind.Server; break;
+            default: kind = ex.Failure == ApiFailure.SignedOut ? GenerationErrorKind.SignedOut : ex.Failure == ApiFailure.Offline ? GenerationErrorKind.Offline : GenerationErrorKind.Server; break;
         }
         // resets_at is read as UTC when it has no offset; a missing or unparsable value leaves
         // ResetsAt null.

@@ -183,7 +183,7 @@ public sealed class ApiClient : IDisposable
 		}
 		// Raised outside the lock so handlers can call back into this client without deadlocking
 		// on the gate.
-		SessionChanged?.Invoke(this, new(payload, generation: changed));
+		SessionChanged?.Invoke(this, new(payload, Generation: changed));
 		return true;
 	}
 
@@ -211,7 +211,7 @@ public sealed class ApiClient : IDisposable
 			secrets.Delete(Key("session"));
 		}
 		// Raised outside the lock, after the stored session has been deleted.
-		SessionChanged?.Invoke(this, new(null, reason, generation: changed));
+		SessionChanged?.Invoke(this, new(null, reason, Generation: changed));
 		return true;
 	}
 
@@ -323,7 +323,7 @@ public sealed class ApiClient : IDisposable
 			try
 			{
 				SessionPayload payload = await SendAttemptAsync<SessionPayload>(request, null, ct).ConfigureAwait(false);
-				SessionTokens tokens = Tokens(payload, snapshot.Login, snapshot.InstallationId);
+				SessionTokens tokens = Tokens(payload, snapshot.Email, snapshot.InstallationId);
 				lock (gate)
 				{
 					// A sign-out or a new install since this refresh started bumps the generation,
@@ -338,7 +338,7 @@ public sealed class ApiClient : IDisposable
 					Persist(tokens);
 					session = tokens;
 				}
-				SessionChanged?.Invoke(this, new(payload, generation: sessionGeneration));
+				SessionChanged?.Invoke(this, new(payload, Generation: sessionGeneration));
 				return tokens;
 			}
 			catch (ApiException ex) when (attempt == 0 && IsAmbiguous(ex))
@@ -356,7 +356,7 @@ public sealed class ApiClient : IDisposable
 	}
 
 	private static bool IsAmbiguous(ApiException ex) =>
-		ex.Failure == ApiFailure.NoConnection && ex.MaybeDelivered ||
+		ex.Failure == ApiFailure.Offline && ex.MaybeDelivered ||
 		ex.Failure == ApiFailure.InvalidResponse ||
 		ex.Failure == ApiFailure.Server && ex.Status >= 500;
 
@@ -443,9 +443,9 @@ public sealed class ApiClient : IDisposable
 			catch (JsonException ex) { throw new ApiException(ApiFailure.InvalidResponse, code, null, ex) { MaybeDelivered = true, RequestId = requestId }; }
 		}
 		catch (OperationCanceledException ex)
-		{ throw new ApiException(ct.IsCancellationRequested ? ApiFailure.Cancelled : ApiFailure.NoConnection, null, null, ex) { MaybeDelivered = !ct.IsCancellationRequested }; }
+		{ throw new ApiException(ct.IsCancellationRequested ? ApiFailure.Cancelled : ApiFailure.Offline, null, null, ex) { MaybeDelivered = !ct.IsCancellationRequested }; }
 		catch (HttpRequestException ex)
-		{ throw new ApiException(ApiFailure.NoConnection, null, null, ex) { MaybeDelivered = ex.HttpRequestError is not (HttpRequestError.NameResolutionError or HttpRequestError.ConnectionError or HttpRequestError.SecureConnectionError) }; }
+		{ throw new ApiException(ApiFailure.Offline, null, null, ex) { MaybeDelivered = ex.HttpRequestError is not (HttpRequestError.NameResolutionError or HttpRequestError.ConnectionError or HttpRequestError.SecureConnectionError) }; }
 	}
 
 	public void Dispose() { sessionCancellation.Cancel(); sessionCancellation.Dispose(); }

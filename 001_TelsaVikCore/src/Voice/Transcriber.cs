@@ -14,6 +14,15 @@ public sealed class Transcriber(ApiClient api, InstallationRegistrar registrar)
         public required string Text { get; init; }
     }
 
+    /// <summary>
+    /// A 16 kHz mono 16-bit WAV: a 44-byte header, then 32,000 bytes a second, for at most 40.5 s.
+    /// </summary>
+    private static class Limits
+    {
+        public const int MinWavBytes = 44 + 2;
+        public const int MaxAudioBytes = 44 + 32_000 * 405 / 10;
+    }
+
     private ApiClient _api = api;
     private InstallationRegistrar _registrar = registrar;
 
@@ -25,8 +34,8 @@ public sealed class Transcriber(ApiClient api, InstallationRegistrar registrar)
         // callers cannot tell short from oversized input here.
         if (wav.Length is < Limits.MinWavBytes or > Limits.MaxAudioBytes)
             throw new VoiceException(
-                VoiceErrorKind.AudioTooLarge,
-                new ApiException(413, "AUDIO_TOO_LARGE", "Audio payload exceeds limits", null, null, null, null));
+                VoiceErrorKind.TooLarge,
+                new ApiException(ApiFailure.Server, 413, "AUDIO_TOO_LARGE"));
 
         // One request id is reused across the retry below, so both attempts carry the same id.
         var id = requestId ?? Guid.NewGuid().ToString("D");
@@ -44,20 +53,20 @@ public sealed class Transcriber(ApiClient api, InstallationRegistrar registrar)
         try
         {
             return (await _api.SendAsync<Response>(
-                new HttpMethod("POST"), "api/v1/dictation", body, ct).ConfigureAwait(false)).Text;
+                new ApiRequest(HttpMethod.Post, "api/v1/dictation") { ContentFactory = body }, ct).ConfigureAwait(false)).Text;
         }
         catch (ApiException ex) when (ex.Code == "INSTALLATION_UNKNOWN" || ex.Code == "INSTALLATION_NOT_FOUND")
         {
             // Forces re-registration when the service no longer knows the device; the request is
             // retried only once, and only if registration succeeded.
-            var outcome = await _registrar.EnsureRegisteredAsync(true, ct).ConfigureAwait(false);
+            var outcome = await _registrar.SyncAsync(true, ct).ConfigureAwait(false);
             // The original error is mapped as usual, but the exception wraps it directly, so
             // ServerCode stays unset on this path.
             if (outcome != InstallationOutcome.Registered) throw new VoiceException(Map(ex).Kind, ex);
             try
             {
                 return (await _api.SendAsync<Response>(
-                    new HttpMethod("POST"), "api/v1/dictation", body, ct).ConfigureAwait(false)).Text;
+                    new ApiRequest(HttpMethod.Post, "api/v1/dictation") { ContentFactory = body }, ct).ConfigureAwait(false)).Text;
             }
             catch (ApiException retry) { throw Map(retry); }
         }
