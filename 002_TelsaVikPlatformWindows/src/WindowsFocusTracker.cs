@@ -11,7 +11,7 @@ namespace TelsaVik.Platform.Windows;
 /// Remembers the last real foreground window so it can be restored after the assistant takes focus.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public sealed class WindowsFocusTracker : IFocusTracker
+public sealed class WindowsFocusTracker : IFocusTracker, IDisposable
 {
     // WinEvent callbacks cannot capture an instance, so each hook maps back
     // to its tracker through this static table.
@@ -22,6 +22,19 @@ public sealed class WindowsFocusTracker : IFocusTracker
     private nint previous;
     private uint previousProcess;
     private uint previousThread;
+
+    public unsafe WindowsFocusTracker()
+    {
+        // Out of context, so callbacks arrive on this thread's message loop. Without a hook the
+        // tracker still works from the current foreground window alone.
+        hook = NativeMethods.SetWinEventHook(
+            NativeMethods.EVENT_SYSTEM_FOREGROUND, NativeMethods.EVENT_SYSTEM_FOREGROUND, 0,
+            &OnForeground, 0, 0, NativeMethods.WINEVENT_OUTOFCONTEXT);
+        if (hook != default)
+        {
+            Hooks[hook] = this;
+        }
+    }
 
     public nint SettingsWindow { get; set; }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -27,6 +28,47 @@ public sealed class WindowsMessageWindow : IDisposable
     public event EventHandler? SuspendOrLock;
     public event EventHandler? Resumed;
     internal event Action<uint, nint, nint>? Message;
+
+    public unsafe WindowsMessageWindow(string environment)
+    {
+        ValidateEnvironment(environment);
+        className = ClassName(environment);
+        instance = NativeMethods.GetModuleHandle(null);
+        thread = NativeMethods.GetCurrentThreadId();
+        fixed (char* name = className)
+        {
+            var windowClass = new NativeMethods.WindowClass
+            {
+                Size = (uint)sizeof(NativeMethods.WindowClass),
+                Procedure = &WindowProcedure,
+                Instance = instance,
+                ClassName = name,
+            };
+            if (NativeMethods.RegisterClassEx(&windowClass) == 0)
+            {
+                throw new Win32Exception(Marshal.GetLastPInvokeError());
+            }
+        }
+
+        // A message-only window, which WindowsSingleInstance.NotifyExisting finds by its class.
+        Handle = NativeMethods.CreateWindowEx(
+            0, className, className, 0, 0, 0, 0, 0, NativeMethods.HWND_MESSAGE, 0, instance, 0);
+        if (Handle == default)
+        {
+            var error = Marshal.GetLastPInvokeError();
+            _ = NativeMethods.UnregisterClass(className, instance);
+            throw new Win32Exception(error);
+        }
+
+        Windows[Handle] = this;
+        showMessage = NativeMethods.RegisterWindowMessage("AIReply.ShowBar");
+        // Message-only windows get no broadcasts, so power and session changes are asked for by
+        // handle. A registration that fails only loses those events.
+        suspendRegistration = NativeMethods.RegisterSuspendResumeNotification(
+            Handle, NativeMethods.DEVICE_NOTIFY_WINDOW_HANDLE);
+        sessionRegistered = NativeMethods.WTSRegisterSessionNotification(
+            Handle, NativeMethods.NOTIFY_FOR_THIS_SESSION);
+    }
 
     internal static string ClassName(string environment) => "AIReply.MessageWindow." + environment;
 

@@ -68,19 +68,19 @@ internal sealed class BackendAdapter : IQuickBarBackend, IDisposable
 
     public Task InitializeAsync(CancellationToken cancellationToken = default) => Wrap(async () =>
     {
-        await account.RefreshConfigAsync(cancellationToken: cancellationToken);
+        await account.RefreshConfigAsync(ct: cancellationToken);
         // Without a session, only the config is loaded; profile refresh and installation sync
         // would need a signed-in user.
         if (api.Session is not null)
         {
-            await account.RefreshMeAsync(cancellationToken: cancellationToken);
+            await account.RefreshMeAsync(ct: cancellationToken);
             await registrar.SyncAsync(false, cancellationToken);
         }
     });
 
     public Task RefreshAsync(CancellationToken cancellationToken = default) => Wrap(async () =>
     {
-        await account.RefreshConfigAsync(cancellationToken: cancellationToken);
+        await account.RefreshConfigAsync(ct: cancellationToken);
         await account.RefreshForForegroundAsync(TimeSpan.Zero, cancellationToken);
     });
 
@@ -123,14 +123,14 @@ internal sealed class BackendAdapter : IQuickBarBackend, IDisposable
             // Without a reset time it falls through to "issue.limit.empty".
             var key = ex.Kind switch
             {
-                GenerationErrorKind.SourceLimit => localizer().Format("issue.source_too_long", ex.Limit ?? account.Config.MaxSourceCharacters),
-                GenerationErrorKind.InstructionLimit => localizer().Format("issue.instruction_too_long", ex.Limit ?? account.Config.MaxInstructionLength),
-                GenerationErrorKind.DailyLimit when ex.ResetsAt is { } exact => localizer().Format("issue.limit.daily", exact.ToLocalTime().ToString("t", System.Globalization.CultureInfo.GetCultureInfo(localizer().LanguageCode))),
+                GenerationErrorKind.SourceTooLong => localizer().Format("issue.source_too_long", ex.Limit ?? account.Config.MaxSourceCharacters),
+                GenerationErrorKind.InstructionTooLong => localizer().Format("issue.instruction_too_long", ex.Limit ?? account.Config.MaxInstructionLength),
+                GenerationErrorKind.LimitReached when ex.ResetsAt is { } exact => localizer().Format("issue.limit.daily", exact.ToLocalTime().ToString("t", System.Globalization.CultureInfo.GetCultureInfo(localizer().LanguageCode))),
                 _ => GenerationKey(ex.Kind)
             };
             // The flag is true only for rate limiting, AI outage, overlong output, network and
             // timeout. KeySpent is passed through from the generation error.
-            throw new QuickBarException(key, ex.Kind is GenerationErrorKind.RateLimited or GenerationErrorKind.AiUnavailable or GenerationErrorKind.OutputTooLong or GenerationErrorKind.Network or GenerationErrorKind.Timeout, ex, ex.KeySpent);
+            throw new QuickBarException(key, ex.Kind is GenerationErrorKind.RateLimited or GenerationErrorKind.AiUnavailable or GenerationErrorKind.OutputTooLong or GenerationErrorKind.Offline, ex, ex.KeySpent);
         }
         catch (ApiException ex)
         {
@@ -140,7 +140,7 @@ internal sealed class BackendAdapter : IQuickBarBackend, IDisposable
 
     public async Task<string> TranscribeAsync(byte[] wav, TimeSpan duration, IReadOnlyList<string> languages, CancellationToken cancellationToken = default)
     {
-        try { return await transcriber.TranscribeAsync(wav, duration, languages, cancellationToken: cancellationToken); }
+        try { return await transcriber.TranscribeAsync(wav, duration, languages, ct: cancellationToken); }
         catch (VoiceException ex)
         {
             // Every voice error is raised with the flag false, and unlisted kinds show the generic
@@ -150,10 +150,10 @@ internal sealed class BackendAdapter : IQuickBarBackend, IDisposable
                 VoiceErrorKind.TooShort => "voice.issue.too_short",
                 VoiceErrorKind.Offline => "issue.offline",
                 VoiceErrorKind.SignedOut => "issue.signed_out",
-                VoiceErrorKind.Disabled => "voice.issue.unavailable",
-                VoiceErrorKind.DailyLimit => "voice.issue.limit",
+                VoiceErrorKind.Unavailable => "voice.issue.unavailable",
+                VoiceErrorKind.LimitReached => "voice.issue.limit",
                 VoiceErrorKind.RateLimited => "issue.rate_limited",
-                VoiceErrorKind.Consent => "issue.consent",
+                VoiceErrorKind.ConsentRequired => "issue.consent",
                 VoiceErrorKind.AccountDisabled => "issue.account_disabled",
                 VoiceErrorKind.ProDeviceLimit => "issue.pro_device_limit",
                 VoiceErrorKind.ProDeviceIdentity => "issue.pro_device_identity",
@@ -178,14 +178,14 @@ internal sealed class BackendAdapter : IQuickBarBackend, IDisposable
             {
                 AuthErrorKind.InvalidEmail => "signin.error.email",
                 AuthErrorKind.InvalidCode => "signin.error.code",
-                AuthErrorKind.Expired => "signin.error.expired",
-                AuthErrorKind.Used => "signin.error.used",
-                AuthErrorKind.Attempts => "signin.error.attempts",
+                AuthErrorKind.CodeExpired => "signin.error.expired",
+                AuthErrorKind.CodeAlreadyUsed => "signin.error.used",
+                AuthErrorKind.TooManyAttempts => "signin.error.attempts",
                 AuthErrorKind.Cooldown => localizer().Format("signin.error.cooldown", ex.CooldownSeconds ?? 30),
                 AuthErrorKind.RateLimited => "issue.rate_limited",
-                AuthErrorKind.Disabled => "issue.account_disabled",
-                AuthErrorKind.Delivery => "signin.error.delivery",
-                AuthErrorKind.NetworkUnavailable => "issue.offline",
+                AuthErrorKind.AccountDisabled => "issue.account_disabled",
+                AuthErrorKind.EmailDelivery => "signin.error.delivery",
+                AuthErrorKind.Offline => "issue.offline",
                 _ => "issue.server"
             };
             throw new QuickBarException(key, false, ex);
@@ -202,7 +202,7 @@ internal sealed class BackendAdapter : IQuickBarBackend, IDisposable
     {
         if (ex.Failure == ApiFailure.Cancelled)
             throw new OperationCanceledException("Operation cancelled.", ex);
-        return new QuickBarException(ex.Failure == ApiFailure.Network ? "issue.offline" : ex.Failure == ApiFailure.Authorization ? "issue.signed_out" : "issue.server", true, ex);
+        return new QuickBarException(ex.Failure == ApiFailure.Offline ? "issue.offline" : ex.Failure == ApiFailure.SignedOut ? "issue.signed_out" : "issue.server", true, ex);
     }
 
     /// <summary>
@@ -211,7 +211,7 @@ internal sealed class BackendAdapter : IQuickBarBackend, IDisposable
     private static string GenerationKey(GenerationErrorKind kind) => kind switch
     {
         GenerationErrorKind.SignedOut => "issue.signed_out",
-        GenerationErrorKind.Consent => "issue.consent",
+        GenerationErrorKind.ConsentRequired => "issue.consent",
         GenerationErrorKind.AccountDisabled => "issue.account_disabled",
         GenerationErrorKind.ProDeviceLimit => "issue.pro_device_limit",
         GenerationErrorKind.ProDeviceIdentity => "issue.pro_device_identity",
@@ -219,11 +219,11 @@ internal sealed class BackendAdapter : IQuickBarBackend, IDisposable
         GenerationErrorKind.ContextTooLarge => "issue.context_too_large",
         GenerationErrorKind.ContextUnavailable => "issue.context_unavailable",
         GenerationErrorKind.OutputTooLong => "issue.output_too_long",
-        GenerationErrorKind.DailyLimit => "issue.limit.empty",
+        GenerationErrorKind.LimitReached => "issue.limit.empty",
         GenerationErrorKind.RateLimited => "issue.rate_limited",
         GenerationErrorKind.AiUnavailable => "issue.ai_unavailable",
         GenerationErrorKind.InstructionMissing => "issue.instruction_missing",
-        GenerationErrorKind.Network => "issue.offline",
+        GenerationErrorKind.Offline => "issue.offline",
         _ => "issue.server"
     };
 }

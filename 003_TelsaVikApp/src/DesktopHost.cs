@@ -137,9 +137,12 @@ namespace TelsaVik.App
         /// <summary>Wires real or preview services.</summary>
         public void Start(string[] args)
         {
+            // --backend URL points the account services at another backend than the production one.
+            var backendIndex = Array.IndexOf(args, "--backend");
+            var backendUrl = backendIndex >= 0 && backendIndex + 1 < args.Length ? new Uri(args[backendIndex + 1]) : null;
             if (OperatingSystem.IsWindows() && !args.Contains("--preview", StringComparer.Ordinal))
             {
-                CreateWindowsServices();
+                CreateWindowsServices(backendUrl);
             }
             else
             {
@@ -152,6 +155,11 @@ namespace TelsaVik.App
                 startup = preview;
                 shell = preview;
                 backend = preview;
+                // With a backend given, the preview platform runs against real account services.
+                if (backendUrl is not null)
+                {
+                    CreateBackendServices(new InMemorySecretStore(), backendUrl);
+                }
             }
             model = new QuickBarViewModel(backend, clipboard, voice, settings, localizer, dispatcher);
             bar.Activated += (_, _) =>
@@ -224,7 +232,7 @@ namespace TelsaVik.App
         }
 
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-        private void CreateWindowsServices()
+        private void CreateWindowsServices(Uri? backendUrl)
         {
             var messageWindow = new WindowsMessageWindow("production");
             // Services are added to owned in creation order and disposed in reverse order, so the
@@ -272,9 +280,15 @@ namespace TelsaVik.App
             startup = startupService;
             shell = new WindowsShell();
             voice = new WindowsVoiceRecorder();
+            CreateBackendServices(new WindowsSecretStore("production"), backendUrl);
+        }
+
+        /// <summary>Creates the account, generation and crash services against the given backend.</summary>
+        private void CreateBackendServices(ISecretStore secrets, Uri? backendUrl)
+        {
             var http = ApiClient.CreateHttpClient();
             owned.Add(http);
-            api = new ApiClient(http, AppInfo.Current(), new WindowsSecretStore("production"), () => localizer.LanguageCode);
+            api = new ApiClient(http, AppInfo.Current(backendUrl), secrets, () => localizer.LanguageCode);
             owned.Add(api);
             account = new AccountStore(api);
             owned.Add(account);
@@ -469,7 +483,7 @@ namespace TelsaVik.App
                 bar.Position.Y,
                 bar.Bounds.Width,
                 bar.Bounds.Height);
-            settings.Placement = PanelPlacement.Remember;
+            settings.Placement = PanelPlacement.Remembered;
             settings.RememberedX = remembered.XFraction;
             settings.RememberedY = remembered.YFraction;
             anchor = remembered.Anchor;
@@ -684,9 +698,9 @@ namespace TelsaVik.App
         {
             var language = settings.InterfaceLanguage switch
             {
-                "kk" => UiLanguage.Kazakh,
-                "en" => UiLanguage.English,
-                "ru" => UiLanguage.Russian,
+                "kk" => UiLanguage.Kk,
+                "en" => UiLanguage.En,
+                "ru" => UiLanguage.Ru,
                 _ => Localizer.FromCulture(System.Globalization.CultureInfo.CurrentUICulture),
             };
             return new Localizer(language);

@@ -4,7 +4,6 @@ using TelsaVik.Core.Resources;
 using TelsaVik.Platform.Windows;
 using TelsaVik.Presentation.Models;
 using TelsaVik.Presentation.Platform;
-using TelsaVik.Presentation.ViewModels;
 using System.Diagnostics;
 
 namespace TelsaVik.App;

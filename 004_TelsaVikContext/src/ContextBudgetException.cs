@@ -1,6 +1,6 @@
 using TelsaVik.Core.Generation;
 namespace TelsaVik.Context;
 /// <summary>
-/// Error is get-only and never assigned here, so it stays default.
+/// Error is get-only and set by the constructor to the budget rule that failed.
 /// </summary>
-public sealed class ContextBudgetException:Exception{public ContextBudgetError Error{get;}}
+public sealed class ContextBudgetException(ContextBudgetError error):Exception($"Context does not fit the budget: {error}."){public ContextBudgetError Error{get;}=error;}

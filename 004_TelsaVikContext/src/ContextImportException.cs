@@ -3,11 +3,12 @@ using System.Linq;
 
 namespace TelsaVik.Context;
 
-public sealed class ContextImportException : Exception
+public sealed class ContextImportException(ContextImportError error, string detail = "", Exception? inner = null)
+    : Exception($"Document import failed: {error}{(detail.Length > 0 ? " (" + detail + ")" : "")}.", inner)
 {
-    public ContextImportError Error { get; }
+    public ContextImportError Error { get; } = error;
 
-    public string Detail { get; }
+    public string Detail { get; } = detail;
 
     /// <summary>Localisation key of the error; a malformed CSV quote gets its own key.</summary>
     public string MessageKey => "context.import.error." +

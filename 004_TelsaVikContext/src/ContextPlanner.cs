@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using TelsaVik.Core.Generation;
-using TelsaVik.Core.Models;
 
 namespace TelsaVik.Context;
 

@@ -1,4 +1,5 @@
 using System;
+using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using TelsaVik.Core.Generation;
@@ -141,7 +142,7 @@ public partial class QuickBarView : AvaloniaUI.UserControl
     private void NewConversation(object? sender, RoutedEventArgs e)
     {
         // Clears the remembered exchanges along with the field.
-        Model.ResetConversation(clearDraft: true);
+        Model.ResetConversation(cancelOperation: true);
         FocusEditor();
     }
 

@@ -163,7 +163,7 @@ sealed class SettingsWindow : Window
         stack.Children.Add(Check("settings.paste_after_copy", settings.PasteAfterCopy, v => settings.PasteAfterCopy = v));
         stack.Children.Add(Label("settings.paste_after_copy.footer"));
         stack.Children.Add(Check("settings.login_item", startup.IsEnabled, v => { startup.SetEnabled(v); settings.LaunchAtStartup = v; }));
-        if (OperatingSystem.IsWindows() && startup is WindowsStartupService { State: WindowsStartupState.RequiresApproval })
+        if (OperatingSystem.IsWindows() && startup is WindowsStartupService { State: WindowsStartupState.Blocked })
             stack.Children.Add(Label("settings.login_item.approval"));
         // The index follows model.L.Language, so this list order must match that enum.
         var language = new ComboBox { ItemsSource = new[] { "Русский", "Қазақша", "English" }, SelectedIndex = (int)model.L.Language, MinWidth = 240 };
@@ -424,12 +424,12 @@ sealed class SettingsWindow : Window
         if (e.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Control)) modifiers |= KeyModifiers.Control;
         if (e.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Shift)) modifiers |= KeyModifiers.Shift;
         if (e.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Alt)) modifiers |= KeyModifiers.Alt;
-        if (e.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Meta)) modifiers |= KeyModifiers.Meta;
+        if (e.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Meta)) modifiers |= KeyModifiers.Win;
         var gesture = new KeyGesture(key, modifiers);
         // The new gesture is stored and saved only after the hotkey service accepts it. On
         // rejection the saved shortcut is registered again, so the previous binding stays active,
         // and the label then reports the invalid choice.
-        if (hotkey?.Register(gesture) == HotKeyResult.Registered) { settings.Shortcut = gesture; save(); recording = false; shortcut.Content = HotKeyRules.Display(gesture); }
+        if (hotkey?.Register(gesture) == HotKeyResult.Ok) { settings.Shortcut = gesture; save(); recording = false; shortcut.Content = HotKeyRules.Display(gesture); }
         else { RestoreHotkey(); shortcut.Content = T("shortcut.invalid"); }
     }
     string FieldText(string key) => fields[key].Text ?? "";

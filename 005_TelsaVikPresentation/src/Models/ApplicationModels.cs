@@ -47,3 +47,5 @@ public sealed class QuickBarException(string key, bool retryable = false, Except
     /// </summary>
     public bool KeySpent { get; } = keySpent;
 }
+
+public enum BarPhase { Editing, Generating, Result, Recording, Transcribing }

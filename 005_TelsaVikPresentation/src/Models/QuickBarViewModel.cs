@@ -45,7 +45,7 @@ public sealed class QuickBarViewModel : ObservableObject, IDisposable
         accountSessionGeneration = backend.Snapshot.SessionGeneration;
         Settings = settings;
         L = localizer;
-        recipient = RecipientWire.FromWire(settings.LastRecipient) ?? Recipient.Colleague;
+        recipient = RecipientWire.FromWire(settings.LastRecipient) ?? Recipient.Work;
         SubmitCommand = new AsyncRelayCommand(SubmitAsync,
             () => !IsBusy && Phase == BarPhase.Editing && (SignedOut || CanEdit));
         RetryCommand = new AsyncRelayCommand(RetryAsync,
@@ -138,7 +138,7 @@ public sealed class QuickBarViewModel : ObservableObject, IDisposable
         // is still running.
         if (lastClosed is { } closed && clock.Now - closed > TimeSpan.FromMinutes(10) && !IsBusy && !IsRecording)
             ResetConversation();
-        if (Settings.OfferCopiedText && fresh.Status == CopiedTextStatus.Text &&
+        if (Settings.OfferCopiedText && fresh.Status == CopiedTextStatus.Accepted &&
             fresh.Copied is { } copied && Phase == BarPhase.Editing)
         {
             // A new clipboard entry, told apart by sequence number, starts a new conversation;
