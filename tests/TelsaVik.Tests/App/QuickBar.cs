@@ -15,7 +15,7 @@ namespace TelsaVik.Tests.App;
 /// services against the stand-in, PreviewServices for the platform, a WAV-writing recorder for the
 /// microphone and a ContextWorkspace in a temporary folder.
 /// </summary>
-public sealed class QuickBar : IDisposable
+internal sealed class QuickBar : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("quickbar-").FullName;
 
@@ -72,7 +72,7 @@ public sealed class QuickBar : IDisposable
     }
 }
 
-public sealed class InlineDispatcher : IUiDispatcher
+internal sealed class InlineDispatcher : IUiDispatcher
 {
     public bool CheckAccess() => true;
     public void Post(Action action) => action();
@@ -80,7 +80,7 @@ public sealed class InlineDispatcher : IUiDispatcher
 }
 
 /// <summary>Hands back a clip of a 440 Hz tone written as the Windows recorder writes it.</summary>
-public sealed class WavRecorder(string folder) : IVoiceRecorder
+internal sealed class WavRecorder(string folder) : IVoiceRecorder
 {
     public TimeSpan Clip { get; set; } = TimeSpan.FromSeconds(1);
     public string? LastFile { get; private set; }
@@ -100,8 +100,10 @@ public sealed class WavRecorder(string folder) : IVoiceRecorder
         LastFile = Path.Combine(folder, Guid.NewGuid() + ".wav");
         var samples = new short[(int)(Clip.TotalSeconds * 16_000)];
         for (var i = 0; i < samples.Length; i++) samples[i] = (short)(8000 * Math.Sin(2 * Math.PI * 440 * i / 16_000));
+        float level;
         using (var writer = new PcmWaveWriter(File.Create(LastFile), TimeSpan.FromSeconds(40)))
-            Level?.Invoke(this, writer.Append(samples));
+            level = writer.Append(samples);
+        Level?.Invoke(this, level);
         return Task.FromResult<RecordedAudio?>(new(LastFile, Clip, "audio/wav", "clip.wav"));
     }
 
