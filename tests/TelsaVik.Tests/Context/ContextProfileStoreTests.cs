@@ -28,7 +28,7 @@ public sealed class ContextProfileStoreTests : IDisposable
     }
 
     [Fact]
-    public async Task Profiles_and_documents_survive_a_reopen_encrypted_and_are_removed_on_request()
+    public async Task ProfilesAndDocumentsSurviveAReopenEncryptedAndAreRemovedOnRequest()
     {
         ContextProfile saved;
         ContextDocument document;
@@ -67,7 +67,7 @@ public sealed class ContextProfileStoreTests : IDisposable
     }
 
     [Fact]
-    public async Task A_profile_holds_at_most_eight_documents()
+    public async Task AProfileHoldsAtMostEightDocuments()
     {
         using var store = await Open();
         var profile = await store.SaveAsync(new ContextProfile { Name = "Shop" }, default);
@@ -79,7 +79,7 @@ public sealed class ContextProfileStoreTests : IDisposable
     }
 
     [Fact]
-    public async Task Data_the_protector_cannot_read_leaves_the_store_unreadable_until_deleted()
+    public async Task DataTheProtectorCannotReadLeavesTheStoreUnreadableUntilDeleted()
     {
         using (var store = await Open()) await store.SaveAsync(new ContextProfile { Name = "Shop" }, default);
 

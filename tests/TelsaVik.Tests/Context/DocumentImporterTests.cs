@@ -76,7 +76,7 @@ public sealed class DocumentImporterTests : IDisposable
         (await Assert.ThrowsAsync<ContextImportException>(() => new DocumentImporter().ImportAsync(path, default))).Error;
 
     [Fact]
-    public async Task Xlsx_rows_become_keyed_segments_and_skips_are_counted()
+    public async Task XlsxRowsBecomeKeyedSegmentsAndSkipsAreCounted()
     {
         var doc = await new DocumentImporter().ImportAsync(PriceList(Path.Combine(dir, "prices.xlsx")), default);
         Assert.Equal(["Prices, row 2", "Prices, row 3"], doc.Segments.Select(s => s.Locator));
@@ -91,7 +91,7 @@ public sealed class DocumentImporterTests : IDisposable
     }
 
     [Fact]
-    public async Task Docx_paragraphs_and_table_rows()
+    public async Task DocxParagraphsAndTableRows()
     {
         var path = Path.Combine(dir, "terms.docx");
         using (var word = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document))
@@ -108,7 +108,7 @@ public sealed class DocumentImporterTests : IDisposable
     }
 
     [Fact]
-    public async Task Pdf_pages_become_page_segments()
+    public async Task PdfPagesBecomePageSegments()
     {
         var builder = new PdfDocumentBuilder();
         var font = builder.AddStandard14Font(Standard14Font.Helvetica);
@@ -120,7 +120,7 @@ public sealed class DocumentImporterTests : IDisposable
     }
 
     [Fact]
-    public async Task Csv_in_windows_1251_with_quoted_fields()
+    public async Task CsvInWindows1251WithQuotedFields()
     {
         var bytes = CodePagesEncodingProvider.Instance.GetEncoding(1251)!.GetBytes("Артикул;Наименование;Цена\nAB-1;Чайник;5000\n\"AB-2\";\"Лампа \"\"Луч\"\"\";300\n");
         var doc = await new DocumentImporter().ImportAsync(File("list.csv", bytes), default);
@@ -130,7 +130,7 @@ public sealed class DocumentImporterTests : IDisposable
     }
 
     [Fact]
-    public async Task Csv_with_a_broken_quote_reports_its_line()
+    public async Task CsvWithABrokenQuoteReportsItsLine()
     {
         var error = await Assert.ThrowsAsync<ContextImportException>(() =>
             new DocumentImporter().ImportAsync(File("bad.csv", Encoding.UTF8.GetBytes("a,b\n1,2\n3,x\"y\n")), default));
@@ -139,7 +139,7 @@ public sealed class DocumentImporterTests : IDisposable
     }
 
     [Fact]
-    public async Task Txt_paragraphs_are_chunked_and_the_attachment_describes_the_file()
+    public async Task TxtParagraphsAreChunkedAndTheAttachmentDescribesTheFile()
     {
         var text = "Short first paragraph.\r\n\r\n" + string.Join(' ', Enumerable.Repeat("lorem", 150));
         var bytes = Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(text)).ToArray();
@@ -152,7 +152,7 @@ public sealed class DocumentImporterTests : IDisposable
     }
 
     [Fact]
-    public async Task Files_past_limits_empty_or_unreadable_are_refused()
+    public async Task FilesPastLimitsEmptyOrUnreadableAreRefused()
     {
         Assert.Equal(ContextImportError.Unsupported, await Fails(File("old.doc", [1, 2, 3])));
         Assert.Equal(ContextImportError.Empty, await Fails(File("empty.txt", [])));
@@ -180,11 +180,11 @@ public sealed class DocumentImporterTests : IDisposable
     };
 
     [Theory, MemberData(nameof(UnsafeOffice))]
-    public async Task Office_preflight_rejects_unsafe_archives(byte[] bytes, ContextImportError expected) =>
+    public async Task OfficePreflightRejectsUnsafeArchives(byte[] bytes, ContextImportError expected) =>
         Assert.Equal(expected, await Fails(File("doc.docx", bytes)));
 
     [Fact]
-    public async Task Pdf_with_a_decompression_bomb_is_unsafe()
+    public async Task PdfWithADecompressionBombIsUnsafe()
     {
         using var packed = new MemoryStream();
         using (var z = new ZLibStream(packed, CompressionLevel.Optimal, true)) z.Write(new byte[33 * 1024 * 1024]);
@@ -194,7 +194,7 @@ public sealed class DocumentImporterTests : IDisposable
     }
 
     [Fact]
-    public async Task Planner_picks_the_row_the_question_is_about()
+    public async Task PlannerPicksTheRowTheQuestionIsAbout()
     {
         var doc = await new DocumentImporter().ImportAsync(PriceList(Path.Combine(dir, "prices.xlsx")), default);
         var plan = ContextPlanner.Build(new ContextProfile { Name = "Shop" }, [doc], "How much is the iPhone 15?");
@@ -204,7 +204,7 @@ public sealed class DocumentImporterTests : IDisposable
     }
 
     [Fact]
-    public void Every_import_error_has_a_string()
+    public void EveryImportErrorHasAString()
     {
         ContextStrings.Include();
         var localizer = new Localizer(UiLanguage.Kk);
