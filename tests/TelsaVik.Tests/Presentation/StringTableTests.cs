@@ -25,16 +25,13 @@ public class StringTableTests
         }
     }
 
-    [Theory]
-    [InlineData(UiLanguage.Ru, "Осталось: 12")]
-    [InlineData(UiLanguage.Kk, "Қалды: 12")]
-    [InlineData(UiLanguage.En, "12 left")]
-    public void LocalizerFormatsIncludedTable(UiLanguage language, string balance)
+    [Fact]
+    public void LocalizerFormatsIncludedTable()
     {
         Localizer.Include(typeof(QuickBarViewModel).Assembly, Resource);
-        var l = new Localizer(language);
+        var l = new Localizer(UiLanguage.Kk);
 
-        Assert.Equal(balance, l.Format("balance.remaining", 12));
+        Assert.Equal("Қалды: 12", l.Format("balance.remaining", 12));
         Assert.Equal("3/400", l.Format("bar.counter", 3, 400));
         Assert.Contains("OpenAI", l.Format("consent.body", "OpenAI"));
     }

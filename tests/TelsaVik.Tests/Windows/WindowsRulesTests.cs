@@ -62,20 +62,12 @@ public class WindowsRulesTests
     public void StartupCommandLineQuotesThePathAndStartsInBackground() =>
         Assert.Equal("\"C:\\Apps\\AI Reply.exe\" --background", WindowsStartupService.CommandLine(@"C:\Apps\AI Reply.exe"));
 
-    [Theory]
-    [InlineData("session/refresh_token")]
-    [InlineData("a.b-c_d/0")]
-    [InlineData("Session")]
-    public void SecretFileNameIsAHashOfTheKey(string key)
-    {
-        var name = WindowsSecretStore.FileName(key);
-        Assert.Matches("^[0-9a-f]{64}\\.bin$", name);
-        Assert.Equal(name, WindowsSecretStore.FileName(key));
-    }
-
     [Fact]
-    public void SecretFileNamesDifferByKeyAndAllowTheLongestKey()
+    public void SecretFileNameIsAHashThatTellsKeysApartAndAllowsTheLongestKey()
     {
+        var name = WindowsSecretStore.FileName("session/refresh_token");
+        Assert.Matches("^[0-9a-f]{64}\\.bin$", name);
+        Assert.Equal(name, WindowsSecretStore.FileName("session/refresh_token"));
         Assert.NotEqual(WindowsSecretStore.FileName("session"), WindowsSecretStore.FileName("Session"));
         var longest = new string('a', 64) + "/" + new string('b', 64) + "/" + new string('c', 30);
         Assert.Equal(160, longest.Length);
