@@ -729,10 +729,11 @@ namespace TelsaVik.App
                 AppearancePreference.Dark => ThemeVariant.Dark,
                 _ => ThemeVariant.Default,
             };
-            // A language change needs a new localizer, which is then passed to the model and the
-            // tray menu.
+            // A language change needs a new localizer, which is then passed to the model, the
+            // context picker and the tray menu.
             localizer = MakeLocalizer();
             model.ChangeLanguage(localizer);
+            UpdateContextPicker();
             if (tray is not null)
             {
                 UpdateTray();

@@ -178,7 +178,7 @@ public static partial class ContextPlanner
 
     /// <summary>
     /// Byte count after XML-style escaping: '&lt;' and '&gt;' become four-byte entities (3 extra),
-    /// '&amp;' becomes five bytes and quotes six (4 extra each). For example "a&lt;b" is 3 raw
+    /// '&amp;' becomes five bytes (4 extra) and quotes six (5 extra). For example "a&lt;b" is 3 raw
     /// bytes and 6 escaped. Every prompt-budget check uses this escaped size; raw and rune limits
     /// are checked separately.
     /// </summary>
@@ -186,7 +186,7 @@ public static partial class ContextPlanner
     {
         '<' or '>' => 3,
         '&' => 4,
-        '"' or '\'' => 4,
+        '"' or '\'' => 5,
         _ => 0
     });
 
@@ -260,7 +260,7 @@ public static partial class ContextPlanner
                     if (entry.Words.Contains(term)) score += Math.Min(12, ContextText.Runes(term));
                     else
                     {
-                        var shared = entry.Words.Select(w => SharedStem(term, w)).Max();
+                        var shared = entry.Words.Select(w => SharedStem(term, w)).DefaultIfEmpty().Max();
                         score += Math.Min(8, shared);
                     }
                 }

@@ -13,9 +13,9 @@ internal static partial class PdfSafety
         while ((index = text.IndexOf("stream", index, StringComparison.Ordinal)) >= 0)
         {
             ct.ThrowIfCancellationRequested();
-            // The stream dictionary is taken as the nearest "<<" within 4096 chars before the
-            // keyword.
-            var dictionaryStart = text.LastIndexOf("<<", index, Math.Min(index + 1, 4096), StringComparison.Ordinal);
+            // The stream dictionary is taken as the "<<" that opens the dictionary closed just before
+            // the keyword, skipping nested dictionaries such as decode parameters, within 4096 chars.
+            var dictionaryStart = DictionaryStart(text, index);
             // The search starts past "stream" so the "stream" inside "endstream" is not matched as
             // a new stream.
             var end = text.IndexOf("endstream", index + 6, StringComparison.Ordinal);
@@ -37,6 +37,17 @@ internal static partial class PdfSafety
             }
             index = end + 9;
         }
+    }
+
+    static int DictionaryStart(string text, int index)
+    {
+        var depth = 0;
+        for (var i = index - 2; i >= Math.Max(0, index - 4096); i--)
+        {
+            if (text[i] == '>' && text[i + 1] == '>') { depth++; i--; }
+            else if (text[i] == '<' && text[i + 1] == '<') { if (--depth <= 0) return i; i--; }
+        }
+        return -1;
     }
 
     static long? Count(byte[] bytes, int start, int length, bool zlib, CancellationToken ct)

@@ -105,6 +105,9 @@ public sealed class AuthSession
         // A cancelled token bumps the revision at once, so any later completion of this request
         // fails the current-flow check.
         using var registration = ct.Register(() => CancelFlow(revision));
+        // Failures are checked against the flow that is current when they happen: the pending
+        // challenge before sign-in, the signed-in revision after it.
+        long signedInRevision = revision, signedInGeneration = sessionGeneration;
         try
         {
             var response = await api.SendAsync<OtpResponse>(new ApiRequest(
@@ -176,6 +179,9 @@ public sealed class AuthSession
             verificationInFlight = revision;
         }
         using var registration = ct.Register(() => CancelFlow(revision));
+        // Failures are checked against the flow that is current when they happen: the pending
+        // challenge before sign-in, the signed-in revision after it.
+        long signedInRevision = revision, signedInGeneration = sessionGeneration;
         try
         {
             var payload = await api.SendAsync<SessionPayload>(new ApiRequest(
@@ -190,7 +196,6 @@ public sealed class AuthSession
                 },
             }, ct).ConfigureAwait(false);
 
-            long signedInRevision, signedInGeneration;
             lock (flowGate)
             {
                 RequireCurrentFlow(revision, sessionGeneration, ct);
@@ -214,7 +219,7 @@ public sealed class AuthSession
         catch (ApiException ex) when (ex.Failure != ApiFailure.Cancelled)
         {
             lock (flowGate)
-                RequireCurrentFlow(revision, sessionGeneration, ct);
+                RequireCurrentFlow(signedInRevision, signedInGeneration, ct);
             throw Map(ex);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException

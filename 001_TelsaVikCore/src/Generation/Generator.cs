@@ -159,7 +159,7 @@ public sealed class Generator
                 await RegistrationHandoff.AfterAuthenticatedSuccessAsync(_api, _registrar, _account, session, ct).ConfigureAwait(false);
                 return new GenerationResult(output, response.DetectedLanguage, usage);
             }
-            catch (ApiException exception)
+            catch (ApiException exception) when (exception.Failure != ApiFailure.Cancelled)
             {
                 var mapped = Map(exception);
                 // Only Offline and Server categories are retried; any other mapped failure is
@@ -178,8 +178,8 @@ public sealed class Generator
     }
     private void RequireCurrentSession(long generation, string? userId, CancellationToken ct)
     {
-        // Cancellation surfaces as an ApiException, so inside the retry loop it is mapped like any
-        // other API failure.
+        // Cancellation surfaces as an ApiException, which the retry loop passes on unmapped and
+        // unretried.
         if (ct.IsCancellationRequested) throw new ApiException(ApiFailure.Cancelled, null, null, null);
         if (_api.SessionGeneration != generation || _api.Session?.UserId != userId) throw new GenerationException(GenerationErrorKind.SignedOut);
     }

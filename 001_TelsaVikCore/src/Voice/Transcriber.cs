@@ -30,7 +30,7 @@ public sealed class Transcriber(ApiClient api, InstallationRegistrar registrar)
         byte[] wav, TimeSpan duration, IEnumerable<string> languages,
         string? requestId = null, CancellationToken ct = default)
     {
-        // Undersized clips are reported as AudioTooLarge too, with a synthetic 413 error, so
+        // Undersized clips are reported as TooLarge too, with a synthetic 413 error, so
         // callers cannot tell short from oversized input here.
         if (wav.Length is < Limits.MinWavBytes or > Limits.MaxAudioBytes)
             throw new VoiceException(

@@ -183,12 +183,14 @@ public sealed class DocumentImporterTests : IDisposable
     public async Task OfficePreflightRejectsUnsafeArchives(byte[] bytes, ContextImportError expected) =>
         Assert.Equal(expected, await Fails(File("doc.docx", bytes)));
 
-    [Fact]
-    public async Task PdfWithADecompressionBombIsUnsafe()
+    [Theory]
+    [InlineData("/Length {0} /Filter /FlateDecode")]
+    [InlineData("/Filter /FlateDecode /DecodeParms << /Columns 4 >> /Length {0}")]
+    public async Task PdfWithADecompressionBombIsUnsafe(string dictionary)
     {
         using var packed = new MemoryStream();
         using (var z = new ZLibStream(packed, CompressionLevel.Optimal, true)) z.Write(new byte[33 * 1024 * 1024]);
-        var pdf = Encoding.Latin1.GetBytes($"%PDF-1.4\n1 0 obj\n<< /Length {packed.Length} /Filter /FlateDecode >>\nstream\n")
+        var pdf = Encoding.Latin1.GetBytes($"%PDF-1.4\n1 0 obj\n<< {string.Format(dictionary, packed.Length)} >>\nstream\n")
             .Concat(packed.ToArray()).Concat(Encoding.Latin1.GetBytes("\nendstream\nendobj\n%%EOF")).ToArray();
         Assert.Equal(ContextImportError.UnsafeContent, await Fails(File("bomb.pdf", pdf)));
     }
@@ -197,7 +199,8 @@ public sealed class DocumentImporterTests : IDisposable
     public async Task PlannerPicksTheRowTheQuestionIsAbout()
     {
         var doc = await new DocumentImporter().ImportAsync(PriceList(Path.Combine(dir, "prices.xlsx")), default);
-        var plan = ContextPlanner.Build(new ContextProfile { Name = "Shop" }, [doc], "How much is the iPhone 15?");
+        var separator = await new DocumentImporter().ImportAsync(File("notes.txt", "Call us.\n\n-----"u8.ToArray()), default);
+        var plan = ContextPlanner.Build(new ContextProfile { Name = "Shop" }, [doc, separator], "How much is the iPhone 15?");
         var reference = Assert.Single(plan.Payload!.References);
         Assert.Contains("SKU: AB-200; Product: iPhone 15; Price: 520000", reference);
         Assert.Equal("Prices, row 3", Assert.Single(plan.Evidence).Locator);
