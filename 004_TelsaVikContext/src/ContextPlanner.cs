@@ -507,7 +507,7 @@ public static partial class ContextPlanner
     private static partial Regex WordPattern();
     [System.Text.RegularExpressions.GeneratedRegex(@"[\p{L}\p{Nd}]+(?:[-_./][\p{L}\p{Nd}]+)+|\b[\p{L}]{1,3} [\p{Nd}]{1,8}\b", RegexOptions.CultureInvariant)]
     private static partial Regex SkuPattern();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(здравствуйте|здравствуи|добрыи день|добрыи вечер|доброе утро|привет|сәлеметсіз бе|сәлеметсіз|сәлем|қаиырлы күн|қаиырлы кеш|hello|hi|hey|good morning|good afternoon|good evening)[\s,.!:;—-]*",
+    [System.Text.RegularExpressions.GeneratedRegex(@"^(здравствуйте|здравствуи|добрыи день|добрыи вечер|доброе утро|привет|сәлеметсіз бе|сәлеметсіз|сәлем|қаиырлы күн|қаиырлы кеш|hello|hi|hey|good morning|good afternoon|good evening)(?![\p{L}\p{Nd}])[\s,.!:;—-]*",
         RegexOptions.CultureInvariant)]
     private static partial Regex Greetings();
     [System.Text.RegularExpressions.GeneratedRegex(@"(?:product|товар|продукт|өнім)\s+([^.!?\n]+)", RegexOptions.CultureInvariant)]

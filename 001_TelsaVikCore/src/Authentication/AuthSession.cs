@@ -100,14 +100,13 @@ public sealed class AuthSession
             revision = ++flowRevision;
             sessionGeneration = api.SessionGeneration;
             lastEmail = email;
-            challenge = null;
+            // A pending code for the same address stays usable until a new one arrives, so a
+            // refused or failed resend does not strand the code screen.
+            if (challenge?.Email != email) challenge = null;
         }
         // A cancelled token bumps the revision at once, so any later completion of this request
         // fails the current-flow check.
         using var registration = ct.Register(() => CancelFlow(revision));
-        // Failures are checked against the flow that is current when they happen: the pending
-        // challenge before sign-in, the signed-in revision after it.
-        long signedInRevision = revision, signedInGeneration = sessionGeneration;
         try
         {
             var response = await api.SendAsync<OtpResponse>(new ApiRequest(

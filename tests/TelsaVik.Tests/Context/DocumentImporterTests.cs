@@ -204,6 +204,11 @@ public sealed class DocumentImporterTests : IDisposable
         var reference = Assert.Single(plan.Payload!.References);
         Assert.Contains("SKU: AB-200; Product: iPhone 15; Price: 520000", reference);
         Assert.Equal("Prices, row 3", Assert.Single(plan.Evidence).Locator);
+
+        // A word that starts like a greeting ("Hi…") is kept whole.
+        var tvs = await new DocumentImporter().ImportAsync(File("tv.csv", "Product;Price\nSense TV;200\nHisense TV;300\n"u8.ToArray()), default);
+        plan = ContextPlanner.Build(new ContextProfile { Name = "Shop" }, [tvs], "Hisense TV price");
+        Assert.Contains("Hisense TV", plan.Payload!.References[0]);
     }
 
     [Fact]

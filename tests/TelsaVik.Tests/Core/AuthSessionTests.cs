@@ -94,6 +94,8 @@ public sealed class AuthSessionTests(QuickCodesBackend fixture) : IClassFixture<
         Assert.Equal(AuthErrorKind.Cooldown, server.Kind);
         Assert.InRange(server.CooldownSeconds!.Value, 1, 2);
         Assert.Equal(429, Assert.IsType<ApiException>(server.InnerException).Status);
+        // The refused request leaves the code already sent in place.
+        Assert.Equal(account.Email, account.Auth.Challenge?.Email);
 
         await Task.Delay(2100);
         await account.Auth.RequestCodeAsync(account.Email);
