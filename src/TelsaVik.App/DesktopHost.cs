@@ -345,7 +345,7 @@ namespace TelsaVik.App
                 bar.Position = new PixelPoint(cursor.X, cursor.Y);
             }
             model.InputLanguage = keyboard.CurrentInputLanguage(focus.PreviousWindow);
-            var hook = settings.OfferCopiedText
+            var copied = settings.OfferCopiedText
                 ? clipboard.TakeFreshCopiedText(TimeSpan.FromMinutes(10))
                 : CopiedTextResult.None;
             // The anchor is cleared so the bar is placed from the cursor and saved placement. The
@@ -358,7 +358,7 @@ namespace TelsaVik.App
             Place();
             showing = false;
             view.FocusEditor();
-            await model.OpenAsync(hook);
+            await model.OpenAsync(copied);
         }
 
         private void Hide(bool restore)

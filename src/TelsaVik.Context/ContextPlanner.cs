@@ -230,7 +230,7 @@ public static partial class ContextPlanner
         }
 
         notFound = missing;
-        var pairFrequency = terms.ToDictionary(t => t, t => entries.Count(e =>
+        var termFrequency = terms.ToDictionary(t => t, t => entries.Count(e =>
             e.Words.Any(w => Matches(t, w))), StringComparer.Ordinal);
         var queryPhrases = words.Zip(words.Skip(1))
             .Select(pair => pair.First + " " + pair.Second)
@@ -255,7 +255,7 @@ public static partial class ContextPlanner
                 // least 6 segments, because such terms do not tell segments apart. A term that
                 // also matches a segment name still counts. The same rule applies to query word
                 // pairs below.
-                if (entries.Length < 6 || pairFrequency[term] <= entries.Length / 2 || matchedTerms.Contains(term))
+                if (entries.Length < 6 || termFrequency[term] <= entries.Length / 2 || matchedTerms.Contains(term))
                 {
                     if (entry.Words.Contains(term)) score += Math.Min(12, ContextText.Runes(term));
                     else
