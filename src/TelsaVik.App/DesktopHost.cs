@@ -23,6 +23,7 @@ namespace TelsaVik.App
     using TelsaVik.Core.Accounts;
     using TelsaVik.Core.Installations;
     using TelsaVik.Core.Networking;
+    using TelsaVik.Core.Resources;
     using TelsaVik.Core.Infrastructure;
     using TelsaVik.Core.Settings;
     using TelsaVik.Platform.Windows;
@@ -228,7 +229,7 @@ namespace TelsaVik.App
             ApplyAppearance();
             UpdateContextPicker();
             UpdateTray();
-            _ = InitializeAsync(!args.Contains("--background", StringComparer.Ordinal));
+            _ = InitializeAsync(!args.Contains(AppGateway.BackgroundLaunchMode, StringComparer.Ordinal));
         }
 
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
@@ -525,9 +526,9 @@ namespace TelsaVik.App
                     "privacy" => AccountStore.SafeWebUri(account?.Config.Legal?.PrivacyUrl) ?? Website("privacy"),
                     "terms" => AccountStore.SafeWebUri(account?.Config.Legal?.TermsUrl) ?? Website("terms"),
                     "support" => AccountStore.SafeWebUri(account?.Config.Legal?.SupportUrl) ?? Website("support"),
-                    "delete" => account?.AccountDeletionUri ?? Website("account/delete"),
+                    "delete" => account?.AccountDeletionUri ?? Website(WebsitePaths.AccountDeletion),
                     "plans" => await backend.PlansUriAsync(),
-                    _ => Website("")
+                    _ => Website(WebsitePaths.Windows)
                 };
                 // Do not open a plan link obtained for a session that has since been replaced.
                 if (action == "plans" && sessionGeneration != api?.SessionGeneration)

@@ -43,8 +43,8 @@ public sealed record ContextProfile
             || Role is not ("personal" or "business")
             || Attachments is null || Attachments.Count > 8
             || Attachments.Any(a => a is null || a.Id == Guid.Empty || string.IsNullOrWhiteSpace(a.Name)
-                || a.Name.IndexOfAny(['/', '\\']) >= 0 || a.SourceBytes < 0 || a.SourceBytes > 8 * 1024 * 1024
-                || a.StoredBytes < 0 || a.StoredBytes > 16 * 1024 * 1024 || a.SegmentCount < 0 || a.SegmentCount > 50_000)
+                || a.Name.IndexOfAny(['/', '\\']) >= 0 || a.SourceBytes < 0 || a.SourceBytes > DocumentImporter.MaxSourceBytes
+                || a.StoredBytes < 0 || a.StoredBytes > DocumentImporter.MaxStoredBytes || a.SegmentCount < 0 || a.SegmentCount > DocumentImporter.MaxSegments)
             || Attachments.Select(a => a.Id).Distinct().Count() != Attachments.Count)
             throw new ArgumentException("Invalid context profile.");
         foreach (string value in new[] { Instructions, Policies, Products, Services, Description }) Check(value, 4_000);

@@ -18,8 +18,9 @@ namespace TelsaVik.Context;
 public sealed partial class DocumentImporter
 {
     // The same limits ContextProfile.Validate holds an attachment to.
-    const long MaxSourceBytes = 8 * 1024 * 1024, MaxStoredBytes = 16 * 1024 * 1024;
-    const int MaxSegments = 50_000, ChunkRunes = 600, CellRunes = 1_000;
+    internal const long MaxSourceBytes = 8 * 1024 * 1024, MaxStoredBytes = 16 * 1024 * 1024;
+    internal const int MaxSegments = 50_000;
+    const int ChunkRunes = 600, CellRunes = 1_000;
 
     static DocumentImporter() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 

@@ -7,7 +7,7 @@ namespace TelsaVik.Platform.Windows;
 public static class HotKeyRules
 {
     public static KeyGesture ControlAltShiftSpace =>
-        new(0x20, KeyModifiers.Control | KeyModifiers.Alt | KeyModifiers.Shift);
+        new(KeyGesture.VkSpace, KeyModifiers.Control | KeyModifiers.Alt | KeyModifiers.Shift);
 
     /// <summary>
     /// Each entry must match the key and the full modifier set exactly, which is why Ctrl+Z and
@@ -24,7 +24,7 @@ public static class HotKeyRules
         new(0x1B, KeyModifiers.Alt | KeyModifiers.Shift),
         new(0x1B, KeyModifiers.Control),
         new(0x09, KeyModifiers.Control), new(0x09, KeyModifiers.Control | KeyModifiers.Shift),
-        new(0x20, KeyModifiers.Control),
+        new(KeyGesture.VkSpace, KeyModifiers.Control),
         new(0x73, KeyModifiers.Alt), new(0x73, KeyModifiers.Control),
         new(0x57, KeyModifiers.Control),
         new(0x1B, KeyModifiers.Control | KeyModifiers.Shift),

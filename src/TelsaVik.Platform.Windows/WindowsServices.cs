@@ -262,8 +262,8 @@ public sealed class WindowsSingleInstance : IDisposable
         // Retries for about 2 seconds while the first instance may still be creating its window.
         for (int attempt = 0; attempt < 20; attempt++)
         {
-            // Parent -3 restricts the search to message-only windows.
-            nint target = NativeMethods.FindWindowEx(-3, 0, WindowsMessageWindow.ClassName(environment), null);
+            // Parent HWND_MESSAGE restricts the search to message-only windows.
+            nint target = NativeMethods.FindWindowEx(NativeMethods.HWND_MESSAGE, 0, WindowsMessageWindow.ClassName(environment), null);
             if (target != 0)
             {
                 _ = NativeMethods.GetWindowThreadProcessId(target, out uint targetProcess);

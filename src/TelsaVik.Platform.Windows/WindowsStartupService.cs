@@ -1,5 +1,6 @@
 using TelsaVik.Presentation.Platform;
 using Microsoft.Win32;
+using TelsaVik.Core.Resources;
 using System.Runtime.Versioning;
 
 namespace TelsaVik.Platform.Windows;
@@ -40,7 +41,7 @@ public sealed class WindowsStartupService : IStartupService
     /// <summary>
     /// Quotes the path so spaces in it are not split; example: "C:\Apps\AI Reply.exe" --background.
     /// </summary>
-    internal static string CommandLine(string path) => "\"" + path + "\" --background";
+    internal static string CommandLine(string path) => "\"" + path + "\" " + AppGateway.BackgroundLaunchMode;
 
     public void SetEnabled(bool enabled)
     {

@@ -414,7 +414,7 @@ sealed class SettingsWindow : Window
             >= Key.A and <= Key.Z => 65U + (uint)(e.Key - Key.A),
             >= Key.D0 and <= Key.D9 => 48U + (uint)(e.Key - Key.D0),
             >= Key.F1 and <= Key.F24 => 112U + (uint)(e.Key - Key.F1),
-            Key.Space => 32U,
+            Key.Space => KeyGesture.VkSpace,
             _ => 0U
         };
         // A modifier key pressed alone arrives here with code zero, so a combination such as

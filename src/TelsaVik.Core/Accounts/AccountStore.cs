@@ -443,7 +443,7 @@ public sealed class AccountStore : IDisposable
 
     public async Task<Uri> PlansUriAsync(CancellationToken ct = default)
     {
-        var fallback = api.WebsiteUri("payment");
+        var fallback = api.WebsiteUri(WebsitePaths.Payment);
         var expected = api.Session;
         var sessionGeneration = api.SessionGeneration;
         if (expected is null) return fallback;
@@ -542,7 +542,7 @@ public sealed class AccountStore : IDisposable
             value.Plan.Code,
             Name = value.Plan.Name.OrderBy(p => p.Key, StringComparer.Ordinal)
         }, ApiJson.Options);
-    public Uri? AccountDeletionUri => SafeWebUri(Config.Legal?.AccountDeletionUrl) ?? api.WebsiteUri("account/delete");
+    public Uri? AccountDeletionUri => SafeWebUri(Config.Legal?.AccountDeletionUrl) ?? api.WebsiteUri(WebsitePaths.AccountDeletion);
     public static Uri? SafeWebUri(string? value)
         => Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.Scheme is "https" or "http" ? uri : null;
     public void Dispose()

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using TelsaVik.Core.Accounts;
+using TelsaVik.Core.Infrastructure;
 using TelsaVik.Core.Networking;
 
 namespace TelsaVik.Core.Generation;
@@ -71,7 +72,7 @@ public sealed class Generator
         var body = new Dictionary<string, object?>(StringComparer.Ordinal)
         {
             ["language"] = _api.Language,
-            ["platform"] = "windows",
+            ["platform"] = AppInfo.Platform,
             ["app_version"] = _api.Info.Version,
         };
         if (_account.Config.Feature("sender_profile"))

@@ -82,7 +82,7 @@ public sealed class CrashReporter
                     await api.SendAsync(new ApiRequest(HttpMethod.Post, "/api/v1/client-errors")
                     {
                         Authenticated = false,
-                        Body = new { platform = "windows", kind = "crash", code = item.Code, app_version = item.AppVersion, os_version = item.OsVersion, count = item.Count }
+                        Body = new { platform = AppInfo.Platform, kind = "crash", code = item.Code, app_version = item.AppVersion, os_version = item.OsVersion, count = item.Count }
                     }, ct).ConfigureAwait(continueOnCapturedContext: false);
                     remove = true;
                 }

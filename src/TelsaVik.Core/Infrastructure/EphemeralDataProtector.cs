@@ -22,26 +22,26 @@ public sealed class EphemeralDataProtector : IDataProtector
     public byte[] Protect(ReadOnlySpan<byte> plaintext)
     {
         // 28 = 12-byte nonce + 16-byte tag, so 5 plaintext bytes give a 33-byte result.
-        byte[] array = new byte[28 + plaintext.Length];
-        Span<byte> span = array.AsSpan(0, 12);
+        byte[] output = new byte[NonceSize + TagSize + plaintext.Length];
+        Span<byte> nonce = output.AsSpan(0, NonceSize);
         // A fresh random nonce per call; reusing one under the same key would break GCM.
-        RandomNumberGenerator.Fill(span);
-        using AesGcm aesGcm = new AesGcm(key, 16);
-        aesGcm.Encrypt(span, plaintext, array.AsSpan(28), array.AsSpan(12, 16));
-        return array;
+        RandomNumberGenerator.Fill(nonce);
+        using AesGcm aesGcm = new AesGcm(key, TagSize);
+        aesGcm.Encrypt(nonce, plaintext, output.AsSpan(NonceSize + TagSize), output.AsSpan(NonceSize, TagSize));
+        return output;
     }
 
     public byte[] Unprotect(ReadOnlySpan<byte> protectedData)
     {
         // Anything shorter than nonce plus tag cannot be valid; Decrypt throws on a wrong key or
         // altered bytes.
-        if (protectedData.Length < 28)
+        if (protectedData.Length < NonceSize + TagSize)
         {
             throw new CryptographicException("Protected data is too short.");
         }
-        byte[] array = new byte[protectedData.Length - 12 - 16];
-        using AesGcm aesGcm = new AesGcm(key, 16);
-        aesGcm.Decrypt(protectedData.Slice(0, 12), protectedData.Slice(28), protectedData.Slice(12, 16), array);
-        return array;
+        byte[] plaintext = new byte[protectedData.Length - NonceSize - TagSize];
+        using AesGcm aesGcm = new AesGcm(key, TagSize);
+        aesGcm.Decrypt(protectedData.Slice(0, NonceSize), protectedData.Slice(NonceSize + TagSize), protectedData.Slice(NonceSize, TagSize), plaintext);
+        return plaintext;
     }
 }

@@ -46,7 +46,7 @@ public sealed class InstallationRegistrar(
         var body = new
         {
             installationId = InstallationId,
-            platform = "windows",
+            platform = AppInfo.Platform,
             appVersion = api.Info.Version,
             build = api.Info.Build,
             osName = "Windows",

@@ -138,7 +138,7 @@ public sealed class ApiClient : IDisposable
 			string timezone = device.Timezone ??
 				(TimeZoneInfo.TryConvertWindowsIdToIanaId(TimeZoneInfo.Local.Id, out string ianaId)
 					? ianaId : TimeZoneInfo.Local.Id);
-			return new(InstallationId, id, "windows", Info.Version, Info.OsVersion,
+			return new(InstallationId, id, AppInfo.Platform, Info.Version, Info.OsVersion,
 				device.Model, Language, timezone);
 		}
 	}
