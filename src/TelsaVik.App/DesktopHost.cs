@@ -211,7 +211,7 @@ namespace TelsaVik.App
                 }
             };
             model.HideRequested += (_, _) => Hide(true);
-            model.SourceFocusRequested += (_, _) => view.FindControl<global::Avalonia.Controls.TextBox>("SourceField")?.Focus();
+            model.SourceFocusRequested += (_, _) => view.FindControl<TextBox>("SourceField")?.Focus();
             model.PropertyChanged += (_, e) =>
             {
                 if (e.PropertyName == nameof(QuickBarViewModel.CodeSent))

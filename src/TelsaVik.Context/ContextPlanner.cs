@@ -503,13 +503,13 @@ public static partial class ContextPlanner
     private sealed record Candidate(ContextAttachment Attachment, ContextSegment Segment, int Score, int Order,
         string[] Terms);
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"[\p{L}\p{Nd}]+", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"[\p{L}\p{Nd}]+", RegexOptions.CultureInvariant)]
     private static partial Regex WordPattern();
-    [System.Text.RegularExpressions.GeneratedRegex(@"[\p{L}\p{Nd}]+(?:[-_./][\p{L}\p{Nd}]+)+|\b[\p{L}]{1,3} [\p{Nd}]{1,8}\b", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"[\p{L}\p{Nd}]+(?:[-_./][\p{L}\p{Nd}]+)+|\b[\p{L}]{1,3} [\p{Nd}]{1,8}\b", RegexOptions.CultureInvariant)]
     private static partial Regex SkuPattern();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(здравствуйте|здравствуи|добрыи день|добрыи вечер|доброе утро|привет|сәлеметсіз бе|сәлеметсіз|сәлем|қаиырлы күн|қаиырлы кеш|hello|hi|hey|good morning|good afternoon|good evening)(?![\p{L}\p{Nd}])[\s,.!:;—-]*",
+    [GeneratedRegex(@"^(здравствуйте|здравствуи|добрыи день|добрыи вечер|доброе утро|привет|сәлеметсіз бе|сәлеметсіз|сәлем|қаиырлы күн|қаиырлы кеш|hello|hi|hey|good morning|good afternoon|good evening)(?![\p{L}\p{Nd}])[\s,.!:;—-]*",
         RegexOptions.CultureInvariant)]
     private static partial Regex Greetings();
-    [System.Text.RegularExpressions.GeneratedRegex(@"(?:product|товар|продукт|өнім)\s+([^.!?\n]+)", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"(?:product|товар|продукт|өнім)\s+([^.!?\n]+)", RegexOptions.CultureInvariant)]
     private static partial Regex ProductName();
 }

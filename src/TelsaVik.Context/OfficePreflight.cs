@@ -39,7 +39,7 @@ internal static partial class OfficePreflight
         // between them.
         var offset = checked((int)U32(span, eocd + 16));
         var cdSize = U32(span, eocd + 12);
-        if (offset < 0 || offset + (long)cdSize != eocd)
+        if (offset < 0 || offset + cdSize != eocd)
             throw Error(ContextImportError.Malformed);
         var entries = new List<Entry>(count);
         var names = new HashSet<string>(StringComparer.Ordinal);
@@ -93,7 +93,7 @@ internal static partial class OfficePreflight
             int nameLength = U16(span, lo + 26), dataOffset = lo + 30 + nameLength + U16(span, lo + 28);
             // Entry data must end before the central directory. The local name must match the
             // central one.
-            if (dataOffset + (long)entry.Compressed > U32(span, eocd + 16) || lo + 30 + nameLength > bytes.Length || Encoding.UTF8.GetString(span.Slice(lo + 30, nameLength)) != entry.Name)
+            if (dataOffset + entry.Compressed > U32(span, eocd + 16) || lo + 30 + nameLength > bytes.Length || Encoding.UTF8.GetString(span.Slice(lo + 30, nameLength)) != entry.Name)
                 throw Error(ContextImportError.Malformed);
             using var compressedStream = new MemoryStream(bytes, dataOffset, (int)entry.Compressed, false);
             using var output = new MemoryStream();
@@ -160,7 +160,7 @@ internal static partial class OfficePreflight
     /// <summary>
     /// Bitwise CRC-32 using the reflected polynomial 0xEDB88320, as ZIP uses.
     /// </summary>
-    static uint Crc(byte[] bytes) { uint crc = uint.MaxValue; foreach (var b in bytes) { crc ^= b; for (int i = 0; i < 8; i++) crc = crc >> 1 ^ (uint)((crc & 1) == 0 ? 0 : 0xEDB88320); } return ~crc; }
+    static uint Crc(byte[] bytes) { uint crc = uint.MaxValue; foreach (var b in bytes) { crc ^= b; for (int i = 0; i < 8; i++) crc = crc >> 1 ^ ((crc & 1) == 0 ? 0 : 0xEDB88320); } return ~crc; }
     static ContextImportException Error(ContextImportError error) => new(error);
     private sealed record Entry(string Name, int Flags, int Method, uint Crc, uint Compressed, uint Uncompressed, int Offset);
 }

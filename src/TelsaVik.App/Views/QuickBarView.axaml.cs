@@ -4,11 +4,10 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using TelsaVik.Core.Generation;
 using TelsaVik.Presentation.Models;
-using AvaloniaUI = Avalonia.Controls;
 
 namespace TelsaVik.App.Views;
 
-public partial class QuickBarView : AvaloniaUI.UserControl
+public partial class QuickBarView : UserControl
 {
     public QuickBarView()
     {
@@ -33,7 +32,7 @@ public partial class QuickBarView : AvaloniaUI.UserControl
                 }
 
                 // Shown only when the stored identity is damaged.
-                this.FindControl<AvaloniaUI.Button>("SignInAgainButton")!.IsVisible = model.Issue == model.L["issue.pro_device_identity"];
+                this.FindControl<Button>("SignInAgainButton")!.IsVisible = model.Issue == model.L["issue.pro_device_identity"];
             };
         };
     }
@@ -44,7 +43,7 @@ public partial class QuickBarView : AvaloniaUI.UserControl
 
     public void FocusEditor()
     {
-        var editor = this.FindControl<AvaloniaUI.TextBox>(
+        var editor = this.FindControl<TextBox>(
             Model.SignedOut ? Model.CodeSent ? "CodeField" : "EmailField" : "DraftField");
         editor?.Focus();
         if (editor is not null)
@@ -153,7 +152,7 @@ public partial class QuickBarView : AvaloniaUI.UserControl
     {
         // Tag must match a Recipient member name exactly; the colleague and partner buttons carry
         // "Work" and "Business". A tag that does not parse does nothing.
-        if (sender is AvaloniaUI.Button { Tag: string tag } &&
+        if (sender is Button { Tag: string tag } &&
             Enum.TryParse(tag, out Recipient recipient))
         {
             Model.Recipient = recipient;

@@ -11,23 +11,17 @@ public static class RecipientWire
     /// </summary>
     public static string ToWire(this Recipient recipient)
     {
-        string result;
         switch (recipient)
         {
             case Recipient.Friend:
-                result = "friend";
-                break;
+                return "friend";
             case Recipient.Work:
-                result = "work";
-                break;
+                return "work";
             case Recipient.Business:
-                result = "business";
-                break;
+                return "business";
             default:
-                result = "client";
-                break;
+                return "client";
         }
-        return result;
     }
 
     /// <summary>
@@ -42,7 +36,7 @@ public static class RecipientWire
             "client" => Recipient.Client,
             "work" or "colleague" => Recipient.Work,
             "business" or "partner" => Recipient.Business,
-            _ => default(Recipient?),
+            _ => null,
         };
     }
 }

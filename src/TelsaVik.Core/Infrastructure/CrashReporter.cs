@@ -33,24 +33,24 @@ public sealed class CrashReporter
         {
             try
             {
-                List<CrashReporter.PendingReport> list = Load();
+                List<PendingReport> list = Load();
                 // Only the exception type and HResult are kept, filtered to a small character set
                 // and 80 chars, so no message text or stack is stored.
                 string code = Clean($"{exception.GetType().FullName}:0x{exception.HResult:X8}", 80, code: true);
                 string version = Clean($"{api.Info.Version} ({api.Info.Build})", 40);
                 // Repeats of the same code on the same app version collapse into one entry with a
                 // counter instead of growing the file.
-                int num = list.FindIndex((CrashReporter.PendingReport r) => r.Code == code && r.AppVersion == version);
-                if (num >= 0)
+                int index = list.FindIndex(r => r.Code == code && r.AppVersion == version);
+                if (index >= 0)
                 {
-                    list[num] = list[num] with
+                    list[index] = list[index] with
                     {
-                        Count = Math.Min(10000, list[num].Count + 1)
+                        Count = Math.Min(10000, list[index].Count + 1)
                     };
                 }
                 else
                 {
-                    list.Add(new CrashReporter.PendingReport(code, version, Clean("Windows " + api.Info.OsVersion, 40), 1, clock.Now));
+                    list.Add(new PendingReport(code, version, Clean("Windows " + api.Info.OsVersion, 40), 1, clock.Now));
                 }
                 // File and JSON failures are swallowed, since this runs while the process is
                 // already failing.
@@ -64,14 +64,14 @@ public sealed class CrashReporter
 
     public async Task SendPendingAsync(CancellationToken ct = default(CancellationToken))
     {
-        List<CrashReporter.PendingReport> reports;
+        List<PendingReport> reports;
         // The lock is held only to read the file, not across network calls, so RecordFatal is
         // never blocked by a slow send.
         using (System.Threading.Lock.Scope scope = gate.EnterScope())
         {
             reports = Load();
         }
-        foreach (CrashReporter.PendingReport item in reports)
+        foreach (PendingReport item in reports)
         {
             // Entries older than seven days are dropped unsent.
             bool remove = clock.Now - item.RecordedAt > TimeSpan.FromDays(7.0);
@@ -100,43 +100,43 @@ public sealed class CrashReporter
             using System.Threading.Lock.Scope scope = gate.EnterScope();
             // The file is reloaded because RecordFatal may have changed it during the send; the
             // match is by record equality, so an entry whose count rose meanwhile is kept.
-            List<CrashReporter.PendingReport> list = Load();
-            int num = list.FindIndex((CrashReporter.PendingReport r) => r == item);
-            if (num >= 0)
+            List<PendingReport> list = Load();
+            int index = list.FindIndex(r => r == item);
+            if (index >= 0)
             {
-                list.RemoveAt(num);
+                list.RemoveAt(index);
                 Save(list);
             }
         }
     }
 
-    private List<CrashReporter.PendingReport> Load()
+    private List<PendingReport> Load()
     {
         try
         {
             // A missing, unreadable or corrupt file counts as empty, so one bad write loses old
             // reports instead of blocking new ones.
-            return (!File.Exists(path)) ? new List<CrashReporter.PendingReport>() : (JsonSerializer.Deserialize<List<CrashReporter.PendingReport>>(File.ReadAllText(path), ApiJson.Options) ?? new List<CrashReporter.PendingReport>());
+            return (!File.Exists(path)) ? new List<PendingReport>() : (JsonSerializer.Deserialize<List<PendingReport>>(File.ReadAllText(path), ApiJson.Options) ?? new List<PendingReport>());
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
         {
-            return new List<CrashReporter.PendingReport>();
+            return new List<PendingReport>();
         }
     }
 
-    private void Save(List<CrashReporter.PendingReport> reports)
+    private void Save(List<PendingReport> reports)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
         // Writing to a unique temp file then moving it over path means readers see the old or the
         // new file, never a partial one.
-        string text = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        File.WriteAllText(text, JsonSerializer.Serialize(reports, ApiJson.Options));
-        File.Move(text, path, overwrite: true);
+        string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        File.WriteAllText(temp, JsonSerializer.Serialize(reports, ApiJson.Options));
+        File.Move(temp, path, overwrite: true);
     }
 
     private static string Clean(string value, int max, bool code = false)
     {
-        return new string(value.Where((char c) => char.IsAsciiLetterOrDigit(c) || (code ? "_.:/-" : " ._()+-").Contains(c, StringComparison.Ordinal)).Take(max).ToArray());
+        return new string(value.Where(c => char.IsAsciiLetterOrDigit(c) || (code ? "_.:/-" : " ._()+-").Contains(c, StringComparison.Ordinal)).Take(max).ToArray());
     }
 
     private sealed record PendingReport(string Code, string AppVersion, string OsVersion, int Count, DateTimeOffset RecordedAt);

@@ -406,8 +406,7 @@ public sealed class ApiClient : IDisposable
 				message, HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
 			string json = await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false);
 			int code = (int)response.StatusCode;
-			var headerValues = response.Headers.TryGetValues("X-Request-ID", out IEnumerable<string> ids) ? ids : null;
-			string requestId = headerValues?.FirstOrDefault();
+			string requestId = response.Headers.TryGetValues("X-Request-ID", out IEnumerable<string> ids) ? ids.FirstOrDefault() : null;
 			if (code is >= 300 and < 400)
 				throw new ApiException(ApiFailure.InvalidResponse, code, null, null) { MaybeDelivered = true, RequestId = requestId };
 			if (!response.IsSuccessStatusCode)
