@@ -1,7 +1,6 @@
 using TelsaVik.Core.Accounts;
 using TelsaVik.Core.Authentication;
 using TelsaVik.Core.Generation;
-using TelsaVik.Core.Infrastructure;
 using TelsaVik.Core.Installations;
 using TelsaVik.Core.Localization;
 using TelsaVik.Core.Networking;

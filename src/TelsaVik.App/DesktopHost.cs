@@ -1,9 +1,6 @@
-using System;
-
 namespace TelsaVik.App
 {
     using System.Collections.Generic;
-    using System.ComponentModel;
     using System.Diagnostics;
     using System.IO;
     using System.Linq;

@@ -1,7 +1,4 @@
-using TelsaVik.Core.Accounts;
 using TelsaVik.Core.Infrastructure;
-using TelsaVik.Core.Resources;
-using TelsaVik.Platform.Windows;
 using TelsaVik.Presentation.Models;
 using TelsaVik.Presentation.Platform;
 using System.Diagnostics;

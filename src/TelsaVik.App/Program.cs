@@ -1,7 +1,4 @@
 using Avalonia;
-using Avalonia.Controls.ApplicationLifetimes;
-using TelsaVik.Core.Accounts;
-using TelsaVik.Core.Localization;
 using TelsaVik.Core.Resources;
 using TelsaVik.Platform.Windows;
 

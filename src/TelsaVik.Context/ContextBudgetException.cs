@@ -1,4 +1,3 @@
-using TelsaVik.Core.Generation;
 namespace TelsaVik.Context;
 /// <summary>
 /// Error is get-only and set by the constructor to the budget rule that failed.

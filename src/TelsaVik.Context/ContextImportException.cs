@@ -1,6 +1,3 @@
-using System;
-using System.Linq;
-
 namespace TelsaVik.Context;
 
 public sealed class ContextImportException(ContextImportError error, string detail = "", Exception? inner = null)

@@ -1,6 +1,4 @@
-using System;
 using System.Buffers.Binary;
-using System.IO;
 using NAudio.Dsp;
 
 namespace TelsaVik.Platform.Windows;

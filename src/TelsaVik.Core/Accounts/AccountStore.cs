@@ -1,8 +1,6 @@
-using System.Collections.Immutable;
 using System.Text.Json;
 using TelsaVik.Core.Networking;
 using TelsaVik.Core.Infrastructure;
-using System.Security.Cryptography;
 
 namespace TelsaVik.Core.Accounts;
 

@@ -1,9 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using TelsaVik.Core.Infrastructure;
-using TelsaVik.Core.Localization;
-using TelsaVik.Core.Networking;
-
 namespace TelsaVik.Core.Authentication;
 
 /// <summary>

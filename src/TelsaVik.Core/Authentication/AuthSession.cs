@@ -1,4 +1,3 @@
-using System.Net.Http;
 using TelsaVik.Core.Accounts;
 using TelsaVik.Core.Installations;
 using TelsaVik.Core.Infrastructure;

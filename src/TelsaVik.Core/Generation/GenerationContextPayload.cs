@@ -1,8 +1,6 @@
 namespace TelsaVik.Core.Generation;
 
 using System.Collections.Generic;
-using System.Text.Json.Serialization;
-using TelsaVik.Core.Networking;
 
 /// <summary>
 /// Optional profile text plus reference strings sent as context for a generation.

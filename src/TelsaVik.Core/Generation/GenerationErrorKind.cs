@@ -1,7 +1,3 @@
-using System.Text.Json;
-using TelsaVik.Core.Accounts;
-using TelsaVik.Core.Networking;
-
 namespace TelsaVik.Core.Generation;
 
 /// <summary>

@@ -1,7 +1,6 @@
 namespace TelsaVik.Core.Generation;
 
 using System;
-using TelsaVik.Core.Networking;
 
 /// <summary>
 /// Carries the server's limit, reset and retry details so callers can decide whether and when to

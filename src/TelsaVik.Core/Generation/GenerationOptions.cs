@@ -1,7 +1,5 @@
 namespace TelsaVik.Core.Generation;
 
-using System.Text.Json.Serialization;
-
 public sealed record GenerationOptions(GenerationContextPayload? Context = null, int? OutputCharacterLimit = null)
 {
     public static readonly GenerationOptions None = new GenerationOptions();

@@ -1,8 +1,4 @@
 namespace TelsaVik.Core.Generation;
-
-using System.Text.Json.Serialization;
-using TelsaVik.Core.Networking;
-
 /// <summary>
 /// Generated text, its language and the usage the service reported.
 /// </summary>

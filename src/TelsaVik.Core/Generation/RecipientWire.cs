@@ -1,9 +1,5 @@
 namespace TelsaVik.Core.Generation;
 
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using TelsaVik.Core.Networking;
-
 public static class RecipientWire
 {
     /// <summary>

@@ -1,5 +1,3 @@
-using System.IO;
-using System.Security.Cryptography;
 using System.Text.Json;
 using TelsaVik.Core.Networking;
 

@@ -1,9 +1,3 @@
-using System.Text.Json;
-using TelsaVik.Core.Accounts;
-using TelsaVik.Core.Infrastructure;
-using TelsaVik.Core.Localization;
-using TelsaVik.Core.Networking;
-
 namespace TelsaVik.Core.Installations;
 
 /// <summary>

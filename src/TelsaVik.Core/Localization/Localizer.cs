@@ -2,7 +2,6 @@ using System.Collections.Frozen;
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
-using System.Threading;
 
 namespace TelsaVik.Core.Localization;
 

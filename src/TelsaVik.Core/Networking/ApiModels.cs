@@ -1,9 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Net.Http;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace TelsaVik.Core.Networking;
 

@@ -1,9 +1,3 @@
-using System.IO.Compression;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using TelsaVik.Core.Infrastructure;
-using TelsaVik.Core.Localization;
-
 namespace TelsaVik.Core.Settings;
 
 public enum AppearancePreference { System, Light, Dark }

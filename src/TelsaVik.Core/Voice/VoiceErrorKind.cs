@@ -1,10 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http.Headers;
-using System.Text.Json;
-using TelsaVik.Core.Generation;
-using TelsaVik.Core.Networking;
-using TelsaVik.Core.Settings;
-
 namespace TelsaVik.Core.Voice;
 
 /// <summary>

@@ -1,10 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Runtime.CompilerServices;
-using System.Text.Json.Serialization;
-using TelsaVik.Core.Installations;
-using TelsaVik.Core.Networking;
-
 namespace TelsaVik.Core.Voice;
 
 /// <summary>
