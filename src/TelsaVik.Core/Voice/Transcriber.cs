@@ -109,7 +109,7 @@ public sealed class Transcriber(ApiClient api, InstallationRegistrar registrar)
             "INVALID_REQUEST" when ex.DetailString("field") == "audio" && ex.DetailString("reason") ==
                                                                           "too_short"
                 => VoiceErrorKind.TooShort,
-            _ => Generation.Generator.Map(ex).Kind switch
+            _ => Generator.Map(ex).Kind switch
             {
                 GenerationErrorKind.SignedOut => VoiceErrorKind.SignedOut,
                 GenerationErrorKind.Offline => VoiceErrorKind.Offline,

@@ -40,7 +40,7 @@ public sealed class QuickBarViewModel : ObservableObject, IDisposable
         this.clipboard = clipboard;
         this.voice = voice;
         this.dispatcher = dispatcher;
-        this.clock = clock ?? new SystemClock();
+        this.clock = clock ?? SystemClock.Instance;
         accountId = backend.Snapshot.SignedIn ? backend.Snapshot.UserId : null;
         accountSessionGeneration = backend.Snapshot.SessionGeneration;
         Settings = settings;
